@@ -1,0 +1,363 @@
+using DescargaSAT.BI;
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+
+namespace DescargaSAT.BI
+{
+    class AdministracionXml
+    {
+        Dictionary<string, string> dictionaryParams;
+        ProgressBar progressBarSAT;
+        public double sumTotalXML = 0;
+        public double sumTotalVigentesXML = 0;
+        public double sumTotalIngresosXML = 0;
+        public double sumTotalEgresosXML = 0;
+        public double sumTotalCanceladasXML = 0;
+        public int countXmlCanceladas = 0;
+        public int countXmlVigentes = 0;
+        public int countXmlIngresos = 0;
+        public int countXmlEgresos = 0;
+        public AdministracionXml(Dictionary<string, string> dParams, ProgressBar progressB)
+        {
+            dictionaryParams = dParams;
+            progressBarSAT = progressB;
+        }
+
+        public List<SatXml> GetRecordsXmlByParams(string RfcEmpresa)
+        {
+            List<SatXml> lSatXml = new List<SatXml>();
+
+            // A fiscal folio takes priority: every other filter is ignored, and the counters and
+            // totals keep the values from the previous search.
+            if (!string.IsNullOrWhiteSpace(dictionaryParams["FolioFiscal"]))
+            {
+                lSatXml = GetRecordByFolioFiscal(dictionaryParams["FolioFiscal"]);
+            }
+            else
+            {
+                List<SqlParameter> parameters = new List<SqlParameter>();
+                string query = "SELECT * FROM satxml WHERE EmitidasRecibidas=@emitidasRecibidas";
+                // Every query is limited to one side (issued or received). A missing value binds
+                // an empty string, which still takes part in the comparison.
+                parameters.Add(new SqlParameter("@emitidasRecibidas", dictionaryParams["facturasEmidasRecibidas"] ?? ""));
+                if (!string.IsNullOrEmpty(dictionaryParams["rfcEmisorReceptor"]))
+                {
+                    // This compares the RFC value itself with "Emitidas", so any real RFC filters
+                    // on RFCReceptor. The LIKE with a trailing '%' matches RFCs that start with
+                    // the given text.
+                    if (dictionaryParams["rfcEmisorReceptor"] == "Emitidas")
+                    {
+                        query += " AND RFCEmisor LIKE @rfcEmisorReceptor + '%'";
+                    }
+                    else
+                    {
+                        query += " AND RFCReceptor LIKE @rfcEmisorReceptor + '%'";
+                    }
+                    parameters.Add(new SqlParameter("@rfcEmisorReceptor", dictionaryParams["rfcEmisorReceptor"]));
+                }
+                if (!string.IsNullOrEmpty(dictionaryParams["Estadocomprobante"]))
+                {
+                    query += " AND EstadodelComprobante = @estadoComprobante";
+                    parameters.Add(new SqlParameter("@estadoComprobante", dictionaryParams["Estadocomprobante"]));
+                }
+                if (!string.IsNullOrEmpty(dictionaryParams["EfectoComprobante"]))
+                {
+                    query += " AND EfectodelComprobante = @efectoComprobante";
+                    parameters.Add(new SqlParameter("@efectoComprobante", dictionaryParams["EfectoComprobante"]));
+                }
+
+                //builds date time
+                String[] convertedFicha = dictionaryParams["fechaInicial"].Split('/');
+                // Reorders a "dd/MM/yyyy" date into "yyyyMMdd" and adds the start of the day, e.g.
+                // "05/03/2024" becomes "20240305 00:00:00". An input without two slashes makes the
+                // index throw.
+                String convertedFecha = convertedFicha[2] + convertedFicha[1] + convertedFicha[0] + " 00:00:00";
+
+                String[] convertedFfechaFinal = dictionaryParams["fechaFinal"].Split('/');
+                // The end date is padded to the last second of its day, so BETWEEN still includes
+                // invoices issued late on that day.
+                String convertedFechaFinal = convertedFfechaFinal[2] + convertedFfechaFinal[1] + convertedFfechaFinal[0] + " 23:59:59";
+
+                query += " AND FechadeEmision BETWEEN @fechaInicial AND @fechaFinal";
+                parameters.Add(new SqlParameter("@fechaInicial", convertedFecha));
+                parameters.Add(new SqlParameter("@fechaFinal", convertedFechaFinal));
+
+                lSatXml = GetRowsByQuery(query, parameters);
+                CountAndSumXML(lSatXml);
+            }
+
+
+            return lSatXml;
+        }
+
+        /// <summary>
+        /// Overwrites all nine public counters and sums, so they always describe the list passed in
+        /// most recently. An empty list sets them all to zero.
+        /// </summary>
+        public void CountAndSumXML(List<SatXml> SatXmlObj)
+        {
+            // The grand total strips "$", commas and spaces before parsing. The per-type and
+            // per-status sums below strip "$ " with its space first, so the result is the same. A
+            // Total that still fails to parse makes Double.Parse throw, and that aborts the whole
+            // tally.
+            this.sumTotalXML = SatXmlObj.Sum(x => Double.Parse(x.Total.Replace("$", "").Replace(",", "")
+            .Replace(" ", "")));
+            // Comparisons are exact and case-sensitive. Rows with any other effect or status are
+            // counted only in the grand total, so the four subtotals need not add up to it.
+            this.countXmlEgresos = (Int32)SatXmlObj.Where(x => x.EfectodelComprobante == "Egreso").Count();
+            this.sumTotalEgresosXML = SatXmlObj.Where(x => x.EfectodelComprobante == "Egreso").Sum(x => Double.Parse(x.Total.Replace("$ ", "").Replace(",", "")
+            .Replace(" ", "")));
+            this.countXmlIngresos = (Int32)SatXmlObj.Where(x => x.EfectodelComprobante == "Ingreso").Count();
+            this.sumTotalIngresosXML = SatXmlObj.Where(x => x.EfectodelComprobante == "Ingreso").Sum(x => Double.Parse(x.Total.Replace("$ ", "").Replace(",", "")
+            .Replace(" ", "")));
+            this.countXmlVigentes = (Int32)SatXmlObj.Where(x => x.EstadodelComprobante == "Vigente").Count();
+            this.sumTotalVigentesXML = SatXmlObj.Where(x => x.EstadodelComprobante == "Vigente").Sum(x => Double.Parse(x.Total.Replace("$ ", "").Replace(",", "")
+            .Replace(" ", "")));
+            this.countXmlCanceladas = (Int32)SatXmlObj.Where(x => x.EstadodelComprobante == "Cancelado").Count();
+            this.sumTotalCanceladasXML = SatXmlObj.Where(x => x.EstadodelComprobante == "Cancelado").Sum(x => Double.Parse(x.Total.Replace("$ ", "").Replace(",", "")
+            .Replace(" ", "")));
+        }
+        public List<SatXml> GetRowsByQuery(string query)
+        {
+            return GetRowsByQuery(query, null);
+        }
+
+        /// <summary>
+        /// Runs the query against the connection returned by Lantero.getLanteroConn(). Each row
+        /// is mapped to a SatXml, with every column converted to a string. The reader expects all
+        /// of these columns, so the query must select them.
+        /// </summary>
+        private List<SatXml> GetRowsByQuery(string query, List<SqlParameter> parameters)
+        {
+            List<SatXml> lSatXml = new List<SatXml>();
+
+            StringBuilder errorMessages = new StringBuilder();
+            String externalConn = Lantero.getLanteroConn();
+            using (SqlConnection connection = new SqlConnection(externalConn))
+            {
+                SqlCommand command = new SqlCommand(query, connection);
+                if (parameters != null)
+                    command.Parameters.AddRange(parameters.ToArray());
+
+                try
+                {
+                    connection.Open();
+                    using (SqlDataReader reader = command.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            SatXml satXml = new SatXml();
+                            string fechaCan = "";
+
+                            // A cancellation date that renders as this placeholder text is treated
+                            // as "not cancelled" and stored as an empty string. The comparison
+                            // depends on the culture-specific ToString format of the value.
+                            if (reader["FechadeCancelacion"].ToString() != "01/01/1900 12:00:00 a.m.")
+                                fechaCan = reader["FechadeCancelacion"].ToString();
+
+                            satXml.FolioFiscal = reader["FolioFiscal"].ToString();
+                            satXml.RFCEmisor = reader["RFCEmisor"].ToString();
+                            satXml.NombreoRazonSocialdelEmisor = reader["NombreoRazonSocialdelEmisor"].ToString();
+                            satXml.RFCReceptor = reader["RFCReceptor"].ToString();
+                            satXml.NombreoRazonSocialdelReceptor = reader["NombreoRazonSocialdelReceptor"].ToString();
+                            satXml.FechadeEmision = reader["FechadeEmision"].ToString();
+                            satXml.FechadeCertificacion = reader["FechadeCertificacion"].ToString();
+                            satXml.PACqueCertifico = reader["PACqueCertifico"].ToString();
+                            satXml.Total = reader["Total"].ToString();
+                            satXml.EfectodelComprobante = reader["EfectodelComprobante"].ToString();
+                            satXml.EstadodelComprobante = reader["EstadodelComprobante"].ToString();
+                            satXml.EmitidasRecibidas = reader["EmitidasRecibidas"].ToString();
+                            satXml.FechadeCancelacion = fechaCan;
+                            satXml.RfcAutenticado = reader["RfcAutenticado"].ToString();
+                            satXml.UrlXml = reader["UrlXml"].ToString();
+                            satXml.Xml = reader["Xml"].ToString();
+                            satXml.Empresa = reader["Empresa"].ToString();
+                            lSatXml.Add(satXml);
+
+                            satXml = null;
+                        }
+
+                        return lSatXml;
+
+                    }
+
+                }
+                catch (SqlException ex)
+                {
+                    for (int i = 0; i < ex.Errors.Count; i++)
+                    {
+                        errorMessages.Append("Index #" + i + "\n" +
+                            "Message: " + ex.Errors[i].Message + "\n" +
+                            "LineNumber: " + ex.Errors[i].LineNumber + "\n" +
+                            "Source: " + ex.Errors[i].Source + "\n" +
+                            "Procedure: " + ex.Errors[i].Procedure + "\n");
+                    }
+                    return lSatXml;
+                }
+                finally
+                {
+                    connection.Close();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Scans all companies. If several share the name, the last match wins. An unknown name
+        /// returns an empty string without any message.
+        /// </summary>
+        public string FindRfcByEmpresa(string empresa)
+        {
+            string currrentRfc = "";
+            foreach (Dictionary<string, string> dictionary in GlobalVar.GlobalEmpresas)
+            {
+                if (dictionary["Nombre"] == empresa)
+                {
+                    // A company whose RFC is blank shows a message and yields an empty string
+                    // instead of throwing.
+                    if (string.IsNullOrEmpty(dictionary["RFC"].ToString()))
+                    {
+                        MessageBox.Show("El RFC de la empresa se encuentra vacío.");
+                        currrentRfc = "";
+                    }
+                    else
+                        currrentRfc = dictionary["RFC"].ToString();
+                }
+            }
+
+            return currrentRfc;
+        }
+
+        /// <summary>
+        /// Delegates the lookup to SatXml by building a throwaway instance that carries only the
+        /// folio.
+        /// </summary>
+        public List<SatXml> GetRecordByFolioFiscal(string folioFiscal)
+        {
+            List<SatXml> lSatXml = new List<SatXml>();
+            SatXml satXml = new SatXml
+            {
+                FolioFiscal = folioFiscal
+            };
+            lSatXml = satXml.GetRecordSatXmlByFolioFical();
+            return lSatXml;
+        }
+
+        private void releaseObject(object obj)
+        {
+            try
+            {
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(obj);
+                obj = null;
+            }
+            catch (Exception ex)
+            {
+                obj = null;
+                MessageBox.Show("Exception Occured while releasing object " + ex.ToString());
+            }
+            finally
+            {
+                GC.Collect();
+            }
+        }
+
+        /// <summary>
+        /// Copies each invoice into the company's ERP, tagged with the company code that matches
+        /// the selected name. When nothing matches, the code stays empty.
+        /// </summary>
+        public void SynXmlToLantero(List<SatXml> listXml)
+        {
+            String externalConn = Lantero.getLanteroConn();
+            try
+            {
+                string currentEmpresa = "";
+                foreach (Dictionary<string, string> dictionary in GlobalVar.GlobalEmpresas)
+                {
+                    if (dictionary["Nombre"].ToString() == dictionaryParams["empresa"].ToString())
+                    {
+                        currentEmpresa = dictionary["Empresa"].ToString();
+                    }
+                }
+
+                int i = 0;
+                // Sets up the progress bar for the item count, but the loop never advances it. The
+                // counter i is only incremented.
+                InitProgressBarSAT(listXml.Count);
+                foreach (SatXml satXml in listXml)
+                {
+                    i++;
+                    satXml.InsertSatXml(currentEmpresa);
+
+                }
+            }
+            catch (Exception)
+            {
+                MessageBox.Show("No se puede abrir la conexión! ");
+            }
+        }
+
+        private void InitProgressBarSAT(int maxProgress)
+        {
+            progressBarSAT.Visible = true;
+            // The range starts at 1, so an empty list sets Maximum to 0, below Minimum, and the
+            // ProgressBar throws.
+            progressBarSAT.Minimum = 1;
+            progressBarSAT.Maximum = maxProgress;
+            progressBarSAT.Value = 1;
+            progressBarSAT.Step = 1;
+        }
+
+    }
+
+    /// <summary>
+    /// Holds the strings for one concept line of an invoice; nothing here parses or validates them.
+    /// </summary>
+    class ConceptoSatXml
+    {
+        private string _clave;
+        private string _descripcion;
+        private string _unidad;
+        private string _cantidad;
+        private string _valorUnitario;
+        private string _importe;
+
+        public string clave
+        {
+            get { return _clave; }
+            set { _clave = value; }
+        }
+        public string descripcion
+        {
+            get { return _descripcion; }
+            set { _descripcion = value; }
+        }
+        public string unidad
+        {
+            get { return _unidad; }
+            set { _unidad = value; }
+        }
+        public string cantidad
+        {
+            get { return _cantidad; }
+            set { _cantidad = value; }
+        }
+        public string valorUnitario
+        {
+            get { return _valorUnitario; }
+            set { _valorUnitario = value; }
+        }
+        public string importe
+        {
+            get { return _importe; }
+            set { _importe = value; }
+        }
+    }
+
+    
+}
