@@ -2,11 +2,14 @@ using DescargaSAT.BI;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using Excel = Microsoft.Office.Interop.Excel;
 
 
 namespace DescargaSAT.BI
@@ -49,10 +52,9 @@ namespace DescargaSAT.BI
                 parameters.Add(new SqlParameter("@emitidasRecibidas", dictionaryParams["facturasEmidasRecibidas"] ?? ""));
                 if (!string.IsNullOrEmpty(dictionaryParams["rfcEmisorReceptor"]))
                 {
-                    // This compares the RFC value itself with "Emitidas", so any real RFC filters
-                    // on RFCReceptor. The LIKE with a trailing '%' matches RFCs that start with
-                    // the given text.
-                    if (dictionaryParams["rfcEmisorReceptor"] == "Emitidas")
+                    // Recibidas filters the issuer's RFC and Emitidas the receiver's. The LIKE
+                    // with a trailing '%' matches RFCs that start with the given text.
+                    if (dictionaryParams["facturasEmidasRecibidas"] == "Recibidas")
                     {
                         query += " AND RFCEmisor LIKE @rfcEmisorReceptor + '%'";
                     }
@@ -247,6 +249,45 @@ namespace DescargaSAT.BI
             };
             lSatXml = satXml.GetRecordSatXmlByFolioFical();
             return lSatXml;
+        }
+
+        /// <summary>
+        /// Exporta a Excel las columnas visibles del grid: la primera fila con sus encabezados y
+        /// después los valores de cada renglón. El libro se guarda en la carpeta de Documentos.
+        /// </summary>
+        public void ExportDataGridToExcel(DataGridView dataGridView)
+        {
+            Excel.Application xlApp = new Excel.Application();
+            Excel.Workbook xlWorkBook = xlApp.Workbooks.Add(Type.Missing);
+            Excel.Worksheet xlWorkSheet = (Excel.Worksheet)xlWorkBook.Worksheets[1];
+
+            List<DataGridViewColumn> columnas = dataGridView.Columns.Cast<DataGridViewColumn>()
+                .Where(c => c.Visible).OrderBy(c => c.DisplayIndex).ToList();
+            for (int j = 0; j < columnas.Count; j++)
+            {
+                xlWorkSheet.Cells[1, j + 1] = columnas[j].HeaderText;
+            }
+            for (int i = 0; i < dataGridView.Rows.Count; i++)
+            {
+                for (int j = 0; j < columnas.Count; j++)
+                {
+                    object valor = dataGridView.Rows[i].Cells[columnas[j].Index].Value;
+                    xlWorkSheet.Cells[i + 2, j + 1] = valor == null ? "" : valor.ToString();
+                }
+            }
+
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "XmlSat_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xlsx");
+            xlWorkBook.SaveAs(path);
+            xlWorkBook.Close(true);
+            xlApp.Quit();
+
+            // Solo los objetos COM de Excel se liberan con Marshal
+            foreach (object obj in new object[] { xlWorkSheet, xlWorkBook, xlApp })
+            {
+                if (Marshal.IsComObject(obj))
+                    releaseObject(obj);
+            }
+            MessageBox.Show("El archivo de Excel se ha guardado en " + path);
         }
 
         private void releaseObject(object obj)
