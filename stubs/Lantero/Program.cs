@@ -2,7 +2,8 @@
  * Stand-in for the host's part of the ERP Lantero: it builds the encrypted connection chain from
  * its settings (App.config), starts the SQL Server stand-in when it isn't running, creates the IE
  * emulation key that an IE install would have, and runs `mono DescargaSAT.exe "<chain>"` as the
- * ERP starts the plug-in, with LANG=es_MX.UTF-8 and MONO_IOMAP=all. The encoding is the one of the LanteroUtils stand-in (stubs/LanteroUtils).
+ * ERP starts the plug-in, with LANG=es_MX.UTF-8 and MONO_IOMAP=all. The encoding is the one of the
+ * LanteroUtils stand-in (stubs/LanteroUtils).
  */
 using System;
 using System.Collections.Specialized;
@@ -26,12 +27,14 @@ namespace LanteroStub
             NameValueCollection settings = ConfigurationManager.AppSettings;
             string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
             int port = int.Parse(settings["SqlServerPort"]);
+            string exe = Path.GetFullPath(Path.Combine(baseDirectory, settings["DescargaSAT"]));
 
             if (!IsListening(port))
             {
                 string stub = Path.GetFullPath(Path.Combine(baseDirectory, settings["SqlServerStub"]));
-                string schemas = "\"" + Path.Combine(Path.GetDirectoryName(Path.GetFullPath(Path.Combine(baseDirectory, settings["DescargaSAT"]))), "Sql", "SatXml.sql")
-                    + "\" \"" + Path.Combine(Path.GetDirectoryName(stub), "Empresa.sql") + "\" \"" + Path.Combine(Path.GetDirectoryName(stub), "SatXmlEjemplos.sql") + "\"";
+                string stubDirectory = Path.GetDirectoryName(stub);
+                string schemas = "\"" + Path.Combine(Path.GetDirectoryName(exe), "Sql", "SatXml.sql") + "\" \"" + Path.Combine(stubDirectory, "Empresa.sql")
+                    + "\" \"" + Path.Combine(stubDirectory, "SatXmlEjemplos.sql") + "\"";
                 Process.Start(new ProcessStartInfo("mono", "\"" + stub + "\" " + port + " \"" + settings["SqlServerLogin"] + "\" \"" + settings["SqlServerPassword"]
                     + "\" \"" + Path.Combine(baseDirectory, settings["SqlServerDatabaseFile"]) + "\" " + schemas) { UseShellExecute = false });
                 for (int i = 0; i < 100 && !IsListening(port); i++)
@@ -42,7 +45,6 @@ namespace LanteroStub
 
             // Mono names every managed process after its runtime binary; run through a copy of it named
             // after the plug-in, the process bears the exe's name as on Windows (AnotherInstanceExists).
-            string exe = Path.GetFullPath(Path.Combine(baseDirectory, settings["DescargaSAT"]));
             string runtime = Path.Combine(baseDirectory, Path.GetFileNameWithoutExtension(exe));
             if (!File.Exists(runtime))
                 Process.Start("cp", "-L /usr/bin/mono \"" + runtime + "\"").WaitForExit();

@@ -377,12 +377,15 @@ namespace SqlServerStub
 
             public void Write(TdsWriter reply)
             {
+                char[] kinds = new char[Columns.Count];
+                for (int i = 0; i < kinds.Length; i++)
+                    kinds[i] = Kind(i);
                 reply.Byte(0x81);
                 reply.UShort((ushort)Columns.Count);
                 for (int i = 0; i < Columns.Count; i++)
                 {
                     reply.Bytes(new byte[] { 0, 0, 0, 0, 0x01, 0x00 });
-                    char kind = Kind(i);
+                    char kind = kinds[i];
                     if (kind == 'D')
                         reply.Bytes(new byte[] { 0x6F, 8 });
                     else if (kind == 'I')
@@ -398,7 +401,7 @@ namespace SqlServerStub
                     reply.Byte(0xD1);
                     for (int i = 0; i < row.Length; i++)
                     {
-                        char kind = Kind(i);
+                        char kind = kinds[i];
                         if (row[i] == null)
                         {
                             if (kind == 'S')
