@@ -65,6 +65,10 @@ namespace DescargaSAT.Tests
 
                 Ui.Answer(DialogResult.OK, () => Ui.Find<ComboBox>(form, "comboBoxEdoComprobante").SelectedIndex = 1);
                 Assert.Equal("AAAA2222-0000-0000-0000-000000000002", grid.Rows.Cast<DataGridViewRow>().Single().Cells["FolioFiscal"].Value);
+
+                Ui.Answer(DialogResult.OK, () => Ui.Find<ComboBox>(form, "comboEmpresasRfc").SelectedIndex = 2);
+                Assert.Equal(0, grid.Rows.Count);
+                Assert.Equal("Total de XML 0\n$0.00", Ui.Find<Label>(form, "labelTotalXml").Text);
             });
         }
 

@@ -50,6 +50,8 @@ namespace DescargaSAT.BI
                 // Every query is limited to one side (issued or received). A missing value binds
                 // an empty string, which still takes part in the comparison.
                 parameters.Add(new SqlParameter("@emitidasRecibidas", dictionaryParams["facturasEmidasRecibidas"] ?? ""));
+                query += " AND RfcAutenticado = @rfcEmpresa";
+                parameters.Add(new SqlParameter("@rfcEmpresa", RfcEmpresa));
                 if (!string.IsNullOrEmpty(dictionaryParams["rfcEmisorReceptor"]))
                 {
                     // Recibidas filters the issuer's RFC and Emitidas the receiver's. The LIKE
