@@ -28,6 +28,11 @@ namespace DescargaSAT
             {
                 MessageBox.Show("Para ejecutar este plugin, es necesario tener privilegios de administrador en el equipo.", "Atención", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
+            else if (Environment.GetCommandLineArgs().Length < 2)
+            {
+                // Sin la cadena de conexión que envía Lantero no hay base de datos a la cual conectarse
+                MessageBox.Show("No se puede abrir la conexión! ");
+            }
             else
             {
                 string[] vs = Environment.GetCommandLineArgs();

@@ -15,8 +15,25 @@ namespace DescargaSAT.Tests
     [Collection("Erp")]
     public class AdministracionTests
     {
+        private readonly ErpFixture erp;
+
         public AdministracionTests(ErpFixture erp)
         {
+            this.erp = erp;
+        }
+
+        /// <summary>Runs the step while the database refuses the login; returns the messages it shows.</summary>
+        private List<string> WithTheDatabaseDown(Action step)
+        {
+            erp.Connect("equivocada");
+            try
+            {
+                return Ui.Answer(DialogResult.OK, step);
+            }
+            finally
+            {
+                erp.Connect(ErpFixture.Password);
+            }
         }
 
         private static void OnScreen(Action<Form1> steps)
@@ -69,6 +86,9 @@ namespace DescargaSAT.Tests
                 Ui.Answer(DialogResult.OK, () => Ui.Find<ComboBox>(form, "comboEmpresasRfc").SelectedIndex = 2);
                 Assert.Equal(0, grid.Rows.Count);
                 Assert.Equal("Total de XML 0\n$0.00", Ui.Find<Label>(form, "labelTotalXml").Text);
+
+                messages = WithTheDatabaseDown(() => Ui.Find<ComboBox>(form, "comboEmpresasRfc").SelectedIndex = 1);
+                Assert.Contains("Login failed", Assert.Single(messages));
             });
         }
 
@@ -83,6 +103,9 @@ namespace DescargaSAT.Tests
 
                 var folios = Ui.Find<DataGridView>(form, "dataGridViewXmlsSat").Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["FolioFiscal"].Value);
                 Assert.Equal(new[] { "BBBB1111-0000-0000-0000-000000000001", "BBBB2222-0000-0000-0000-000000000002" }, folios.OrderBy(f => f));
+
+                List<string> messages = WithTheDatabaseDown(() => Ui.Find<TextBox>(form, "textBoxUUID").Text = "BBBB1");
+                Assert.Contains("Login failed", Assert.Single(messages));
             });
         }
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Windows.Forms;
 using DescargaSAT.BI;
@@ -66,6 +67,16 @@ namespace DescargaSAT.Tests
                     string script = (string)typeof(LoadXmlSat).GetMethod("ScriptJS", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(loadXmlSat, null);
                     Assert.Contains("function clickLoad500XmlSat(rfcs)", script);
                     Assert.Contains("window.external.ValidateAndDownloadRecordsSAT", script);
+
+                    // A record without dates whose download fails (a proxy that refuses) is stored as "ErrorXml" and counted
+                    var record = new SatXml { FolioFiscal = "DDDD1111-0000-0000-0000-000000000001", RFCEmisor = "PROV900101XY1", RfcAutenticado = "CNO010101AB1", EmitidasRecibidas = "Recibidas", UrlXml = "Datos" };
+                    var client = new WebClient { Proxy = new WebProxy("http://127.0.0.1:1") };
+                    typeof(LoadXmlSat).GetMethod("DownloadXmlSAT", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(loadXmlSat, new object[] { record, client, true });
+                    Assert.Equal(1, loadXmlSat.countXmlInValid);
+                    SatXml stored = record.GetRecordSatXmlByFolioFical().Single();
+                    record.DeleteByFolioFiscal();
+                    Assert.Equal("ErrorXml", stored.Xml);
+                    Assert.StartsWith("01/01/1900", stored.FechadeEmision);
                 }
             });
             Assert.Equal(new[] { "Debes de seleccioar por lo menos un XML" }, messages);

@@ -65,6 +65,9 @@ namespace DescargaSAT.Tests
             Assert.Equal(1500, search.sumTotalXML);
             Assert.Equal(1, search.countXmlCanceladas);
             Assert.Equal(1000, search.sumTotalVigentesXML);
+
+            search.CountAndSumXML(new List<SatXml> { new SatXml { Total = "$1,000.00", EfectodelComprobante = "Ingreso", EstadodelComprobante = "Vigente" } });
+            Assert.Equal(1000, search.sumTotalIngresosXML);
         }
 
         [Theory]

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Windows.Forms;
 using DescargaSAT.BI;
 using Xunit;
@@ -30,6 +32,35 @@ namespace DescargaSAT.Tests
             Assert.Equal("Comercializadora del Norte", GlobalVar.GlobalEmpresas[0]["Nombre"]);
             Assert.Equal("SLB020202CD2", GlobalVar.GlobalEmpresas[1]["RFC"]);
             Assert.Equal("02", GlobalVar.GlobalEmpresas[1]["Empresa"]);
+
+            erp.Connect("Clave=2024");
+            try
+            {
+                Assert.EndsWith(";Password=Clave=2024", Lantero.getLanteroConn());
+            }
+            finally
+            {
+                erp.Connect(ErpFixture.Password);
+            }
+        }
+
+        [Fact]
+        public void WithoutTheChainTheProgramShowsAMessageInsteadOfFailing()
+        {
+            // As the launcher does, through a copy of Mono named after the plug-in (AnotherInstanceExists)
+            string exe = typeof(Lantero).Assembly.Location;
+            string runtime = Path.Combine(Path.GetDirectoryName(exe), "DescargaSAT");
+            if (!File.Exists(runtime))
+                Process.Start("cp", "-L /usr/bin/mono \"" + runtime + "\"").WaitForExit();
+
+            using (Process process = Process.Start(new ProcessStartInfo(runtime, "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardError = true }))
+            {
+                // The message box keeps it open; without it the program ends with an exception
+                bool exited = process.WaitForExit(5000);
+                if (!exited)
+                    process.Kill();
+                Assert.False(exited, process.StandardError.ReadToEnd());
+            }
         }
 
         [Fact]

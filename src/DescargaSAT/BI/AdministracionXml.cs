@@ -107,25 +107,24 @@ namespace DescargaSAT.BI
         /// </summary>
         public void CountAndSumXML(List<SatXml> SatXmlObj)
         {
-            // The grand total strips "$", commas and spaces before parsing. The per-type and
-            // per-status sums below strip "$ " with its space first, so the result is the same. A
-            // Total that still fails to parse makes Double.Parse throw, and that aborts the whole
-            // tally.
+            // The grand total and the per-type and per-status sums below strip "$", commas and
+            // spaces before parsing. A Total that still fails to parse makes Double.Parse throw,
+            // and that aborts the whole tally.
             this.sumTotalXML = SatXmlObj.Sum(x => Double.Parse(x.Total.Replace("$", "").Replace(",", "")
             .Replace(" ", "")));
             // Comparisons are exact and case-sensitive. Rows with any other effect or status are
             // counted only in the grand total, so the four subtotals need not add up to it.
             this.countXmlEgresos = (Int32)SatXmlObj.Where(x => x.EfectodelComprobante == "Egreso").Count();
-            this.sumTotalEgresosXML = SatXmlObj.Where(x => x.EfectodelComprobante == "Egreso").Sum(x => Double.Parse(x.Total.Replace("$ ", "").Replace(",", "")
+            this.sumTotalEgresosXML = SatXmlObj.Where(x => x.EfectodelComprobante == "Egreso").Sum(x => Double.Parse(x.Total.Replace("$", "").Replace(",", "")
             .Replace(" ", "")));
             this.countXmlIngresos = (Int32)SatXmlObj.Where(x => x.EfectodelComprobante == "Ingreso").Count();
-            this.sumTotalIngresosXML = SatXmlObj.Where(x => x.EfectodelComprobante == "Ingreso").Sum(x => Double.Parse(x.Total.Replace("$ ", "").Replace(",", "")
+            this.sumTotalIngresosXML = SatXmlObj.Where(x => x.EfectodelComprobante == "Ingreso").Sum(x => Double.Parse(x.Total.Replace("$", "").Replace(",", "")
             .Replace(" ", "")));
             this.countXmlVigentes = (Int32)SatXmlObj.Where(x => x.EstadodelComprobante == "Vigente").Count();
-            this.sumTotalVigentesXML = SatXmlObj.Where(x => x.EstadodelComprobante == "Vigente").Sum(x => Double.Parse(x.Total.Replace("$ ", "").Replace(",", "")
+            this.sumTotalVigentesXML = SatXmlObj.Where(x => x.EstadodelComprobante == "Vigente").Sum(x => Double.Parse(x.Total.Replace("$", "").Replace(",", "")
             .Replace(" ", "")));
             this.countXmlCanceladas = (Int32)SatXmlObj.Where(x => x.EstadodelComprobante == "Cancelado").Count();
-            this.sumTotalCanceladasXML = SatXmlObj.Where(x => x.EstadodelComprobante == "Cancelado").Sum(x => Double.Parse(x.Total.Replace("$ ", "").Replace(",", "")
+            this.sumTotalCanceladasXML = SatXmlObj.Where(x => x.EstadodelComprobante == "Cancelado").Sum(x => Double.Parse(x.Total.Replace("$", "").Replace(",", "")
             .Replace(" ", "")));
         }
         public List<SatXml> GetRowsByQuery(string query)
@@ -136,7 +135,8 @@ namespace DescargaSAT.BI
         /// <summary>
         /// Runs the query against the connection returned by Lantero.getLanteroConn(). Each row
         /// is mapped to a SatXml, with every column converted to a string. The reader expects all
-        /// of these columns, so the query must select them.
+        /// of these columns, so the query must select them. A SqlException shows its errors and
+        /// returns the rows read so far.
         /// </summary>
         private List<SatXml> GetRowsByQuery(string query, List<SqlParameter> parameters)
         {
@@ -160,10 +160,9 @@ namespace DescargaSAT.BI
                             SatXml satXml = new SatXml();
                             string fechaCan = "";
 
-                            // A cancellation date that renders as this placeholder text is treated
-                            // as "not cancelled" and stored as an empty string. The comparison
-                            // depends on the culture-specific ToString format of the value.
-                            if (reader["FechadeCancelacion"].ToString() != "01/01/1900 12:00:00 a.m.")
+                            // A cancellation date equal to the 1900 placeholder is treated as "not
+                            // cancelled" and stored as an empty string, whatever the culture.
+                            if (!reader["FechadeCancelacion"].Equals(new DateTime(1900, 1, 1)))
                                 fechaCan = reader["FechadeCancelacion"].ToString();
 
                             satXml.FolioFiscal = reader["FolioFiscal"].ToString();
@@ -203,6 +202,7 @@ namespace DescargaSAT.BI
                             "Source: " + ex.Errors[i].Source + "\n" +
                             "Procedure: " + ex.Errors[i].Procedure + "\n");
                     }
+                    MessageBox.Show(errorMessages.ToString());
                     return lSatXml;
                 }
                 finally
@@ -329,13 +329,13 @@ namespace DescargaSAT.BI
                 }
 
                 int i = 0;
-                // Sets up the progress bar for the item count, but the loop never advances it. The
-                // counter i is only incremented.
+                // Sets up the progress bar for the item count and advances it once per invoice.
                 InitProgressBarSAT(listXml.Count);
                 foreach (SatXml satXml in listXml)
                 {
                     i++;
                     satXml.InsertSatXml(currentEmpresa);
+                    progressBarSAT.PerformStep();
 
                 }
             }
@@ -348,10 +348,9 @@ namespace DescargaSAT.BI
         private void InitProgressBarSAT(int maxProgress)
         {
             progressBarSAT.Visible = true;
-            // The range starts at 1, so an empty list sets Maximum to 0, below Minimum, and the
-            // ProgressBar throws.
+            // The range starts at 1, so an empty list still gets a Maximum of 1.
             progressBarSAT.Minimum = 1;
-            progressBarSAT.Maximum = maxProgress;
+            progressBarSAT.Maximum = Math.Max(maxProgress, 1);
             progressBarSAT.Value = 1;
             progressBarSAT.Step = 1;
         }

@@ -719,6 +719,8 @@ namespace DescargaSAT.BI
 
             ((System.ComponentModel.ISupportInitialize)(this.pictureBoxDescargaXML)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.dataGridViewXmlsSat)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.dataGridViewConceptos)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.dataGridViewImpuestosR)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.dataGridViewImpuestosT)).EndInit();
             this.panel2.ResumeLayout(false);
             this.panel2.PerformLayout();
@@ -866,10 +868,9 @@ namespace DescargaSAT.BI
             // The dictionary keys are what AdministracionXml reads, so their spelling must match
             // it.
             Dictionary<string, string> SatRecibidaParametros = new Dictionary<string, string>();
-            // The result list is replaced on every run. Any path that does not reach
-            // updateDataGridDataSource leaves the grid bound to the old list, while the export
-            // prompt counts this new, empty one.
-            SatXmlObj                                        = new List<SatXml>();
+            // The result list is kept until a search replaces it, so a path that does not reach
+            // updateDataGridDataSource leaves the grid and the export prompt on the same old list.
+            SatXmlObj                                        = SatXmlObj ?? new List<SatXml>();
 
             // Placeholder index 0 in each combo is sent as an empty string, which stands for no
             // filter.
@@ -1017,7 +1018,9 @@ namespace DescargaSAT.BI
             dataGridViewXmlsSat.Columns[11].ContextMenuStrip = contextMenuStrip;
             dataGridViewXmlsSat.Columns[12].ContextMenuStrip = contextMenuStrip;
 
-            // Lets a right-click record its cell before the context menu opens.
+            // Lets a right-click record its cell before the context menu opens; the handler is
+            // removed first so that it is subscribed once, whatever the number of refreshes.
+            dataGridViewXmlsSat.MouseDown -= new MouseEventHandler(dataGridView1_MouseDown);
             dataGridViewXmlsSat.MouseDown += new MouseEventHandler(dataGridView1_MouseDown);
             // Export is enabled only when the last search returned at least one record.
             if (SatXmlObj.Count() > 0)

@@ -172,8 +172,9 @@ namespace DescargaSAT.BI
             object[] objectParams = new object[1]; 
             objectParams = GetRfcEmpresas();
             // This calls a function from the injected script and passes it every company RFC. It
-            // needs the script to be loaded already, otherwise InvokeScript finds no function.
-            webBrowserSat.Document.InvokeScript("clickLoad500XmlSat", objectParams);
+            // needs the script to be loaded already, otherwise InvokeScript finds no function;
+            // before any page has loaded there is no document and nothing is called.
+            webBrowserSat.Document?.InvokeScript("clickLoad500XmlSat", objectParams);
         }
 
         private void buttonDescargaMas500Xml_Click(object sender, EventArgs e)
@@ -241,8 +242,9 @@ namespace DescargaSAT.BI
             this.groupBoxSAT.Controls.Remove(this.pictureBoxDescargamMas500Xml);
             pictureBoxDescargamMas500Xml.Dispose();
 
-            // This removes the browser from the group box without disposing it.
+            // This removes the browser from the group box, and then it is disposed.
             this.groupBoxSAT.Controls.Clear();
+            webBrowserSat.Dispose();
         }
 
         /// <summary>

@@ -8,7 +8,8 @@ namespace DescargaSAT.BI
         /// Expects at least nine lines, separated by "\n", in a fixed order, each written as
         /// "key=value": server, database, login, password, company, branch, user, date, station.
         /// Only the text after the first "=" is kept, so a value that itself contains "=" gets
-        /// truncated. A line with fewer fields or no "=" throws IndexOutOfRange.
+        /// truncated, except the password, which keeps all the text after its first "=". A line
+        /// with fewer fields or no "=" throws IndexOutOfRange.
         /// </summary>
         public static void setAllParams(string inputChain)
         {
@@ -19,7 +20,7 @@ namespace DescargaSAT.BI
             LanteroParams.SQL_Server = paramsConection[0].Split(new[] { "=" }, StringSplitOptions.None)[1];
             LanteroParams.SQL_DataBase = paramsConection[1].Split(new[] { "=" }, StringSplitOptions.None)[1];
             LanteroParams.SQL_Login = paramsConection[2].Split(new[] { "=" }, StringSplitOptions.None)[1];
-            LanteroParams.SQL_Password = paramsConection[3].Split(new[] { "=" }, StringSplitOptions.None)[1];
+            LanteroParams.SQL_Password = paramsConection[3].Split(new[] { "=" }, 2, StringSplitOptions.None)[1];
             LanteroParams.Lantero_Empresa = paramsConection[4].Split(new[] { "=" }, StringSplitOptions.None)[1];
             LanteroParams.Lantero_Sucursal = Convert.ToInt32(paramsConection[5].Split(new[] { "=" }, StringSplitOptions.None)[1]);
             LanteroParams.Lantero_Usuario = paramsConection[6].Split(new[] { "=" }, StringSplitOptions.None)[1];

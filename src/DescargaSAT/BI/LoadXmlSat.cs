@@ -141,12 +141,15 @@ namespace DescargaSAT.BI
 
                         StringFormat format = new StringFormat(StringFormatFlags.NoWrap) { Alignment = StringAlignment.Center };
 
-                        graphics1.DrawString(textToPrint, new Font("Arial", 7, FontStyle.Bold), brush, progressBarSAT.ClientRectangle, format);
+                        Font font = new Font("Arial", 7, FontStyle.Bold);
+
+                        graphics1.DrawString(textToPrint, font, brush, progressBarSAT.ClientRectangle, format);
 
                         graphics1.Dispose();
                         // Clean up temp variables
                         brush.Dispose();
                         format.Dispose();
+                        font.Dispose();
                     }
 
                     // Comprbar si el progress Bar de ha terminado
@@ -332,7 +335,16 @@ namespace DescargaSAT.BI
             string xmlPath = ObjSat.RutaRaiz + ObjSat.EmitidasRecibidas + "\\" + ObjSat.FolioFiscal + ".xml";
 
             // Se manda el String que representa el XML a al validador
-            string xmlString = myWebClient.DownloadString(url);
+            string xmlString = "";
+            try
+            {
+                xmlString = myWebClient.DownloadString(url);
+            }
+            catch (WebException)
+            {
+                // A network error or an HTTP error status leaves the text empty, so the item is
+                // recorded as invalid and the batch goes on.
+            }
 
             // When the response is not XML, usually a login page after the session expired, the
             // text "ErrorXml" is stored in its place and counted as invalid.

@@ -49,13 +49,15 @@ namespace DescargaSAT.BI
                     {
                         SqlCommand command = new SqlCommand(queryUser, cnn);
                         // A null user is sent as DBNull. The equality comparison then matches no
-                        // rows, so nothing happens.
+                        // rows, which is reported like a wrong user or password.
                         command.Parameters.AddWithValue("@Usuario", (object)user ?? DBNull.Value);
                         command.Parameters.AddWithValue("@Contrasena", pwdEncrypt);
                         cnn.Open();
 
                         using (SqlDataReader dataReader = command.ExecuteReader())
                         {
+                            if (!dataReader.HasRows)
+                                MessageBox.Show("No se puede iniciar sesión");
                             while (dataReader.Read())
                             {
                                 // The query already filters on Usuario, so any row that comes back

@@ -17,6 +17,7 @@ namespace DescargaSAT.BI
     using System.Text;
     using System.Collections.Generic;
     using System.Data.SqlClient;
+    using System.Windows.Forms;
 
     /// <summary>
     /// Opt-in serialization writes only properties tagged JsonProperty; every property here is
@@ -154,8 +155,8 @@ namespace DescargaSAT.BI
                     // An empty date becomes the placeholder "19000101", so the row never gets an
                     // empty date string; the certification and cancellation dates use the same
                     // placeholder.
-                    cmd.Parameters.AddWithValue("@FechadeEmision", String.IsNullOrEmpty(FechadeEmision.ToString()) ? "19000101" : FechadeEmision.ToString());
-                    cmd.Parameters.AddWithValue("@FechadeCertificacion", String.IsNullOrEmpty(FechadeCertificacion.ToString()) ? "19000101" : FechadeCertificacion.ToString());
+                    cmd.Parameters.AddWithValue("@FechadeEmision", String.IsNullOrEmpty(FechadeEmision) ? "19000101" : FechadeEmision);
+                    cmd.Parameters.AddWithValue("@FechadeCertificacion", String.IsNullOrEmpty(FechadeCertificacion) ? "19000101" : FechadeCertificacion);
                     cmd.Parameters.AddWithValue("@PACqueCertifico", String.IsNullOrEmpty(PACqueCertifico) ? "" : PACqueCertifico);
                     // Example: "$1,250.00" is sent as "1,250.00"; only the dollar sign is removed,
                     // the thousands comma stays, and an empty total becomes "0".
@@ -314,8 +315,8 @@ namespace DescargaSAT.BI
         {
             // Prefix search that builds a new SatXml for every row whose FolioFiscal starts with
             // this one. For example, "AB" matches both "AB12" and "ABCD", and an empty FolioFiscal
-            // matches every row. On a SqlException the rows already read are returned, so the list
-            // may be empty or partial and the error details are dropped.
+            // matches every row. On a SqlException the error details are shown and the rows already
+            // read are returned, so the list may be empty or partial.
             List<SatXml> ListSatXml = new List<SatXml>();
             StringBuilder sError = new StringBuilder();
             String strConn = Lantero.getLanteroConn();
@@ -336,11 +337,10 @@ namespace DescargaSAT.BI
                         {
                             String FechadeCancelacion = "";
 
-                            // The 1900 placeholder written by InsertSatXml reads back as this text
-                            // when the current culture formats dates this way; in that case the
-                            // cancellation date is left empty, and any other value is copied as
-                            // the reader formats it.
-                            if (myReader["FechadeCancelacion"].ToString() != "01/01/1900 12:00:00 a.m.")
+                            // The 1900 placeholder written by InsertSatXml leaves the cancellation
+                            // date empty, whatever the culture; any other value is copied as the
+                            // reader formats it.
+                            if (!myReader["FechadeCancelacion"].Equals(new DateTime(1900, 1, 1)))
                             {
                                 FechadeCancelacion = myReader["FechadeCancelacion"].ToString();
                             }
@@ -379,7 +379,7 @@ namespace DescargaSAT.BI
                     {
                         sError.Append("Index #" + i + "\n" + "Message: " + sqlEx.Errors[i].Message + "\n" + "LineNumber: " + sqlEx.Errors[i].LineNumber + "\n" + "Source: " + sqlEx.Errors[i].Source + "\n" + "Procedure: " + sqlEx.Errors[i].Procedure + "\n");
                     }                    
-                    
+                    MessageBox.Show(sError.ToString());
                     return ListSatXml;
                 }
                 finally
