@@ -166,7 +166,7 @@ namespace DescargaSAT.Tests
                 var grid = Ui.Find<DataGridView>(form, "dataGridViewXmlsSat");
                 headers = grid.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).Select(c => c.HeaderText).ToList();
 
-                messages = Ui.Answer(DialogResult.Yes, () => Ui.Click(Ui.Find<PictureBox>(form, "pictureBoxDescargaXML")));
+                messages = Ui.Answer(DialogResult.Yes, () => Ui.Click(Ui.Find<PictureBox>(form, "pictureBoxExportarXML")));
             });
 
             Assert.Equal("Deseas exportar 2 registros", messages[0]);

@@ -20,7 +20,7 @@ namespace DescargaSAT.BI
 
         AdministracionXml administracionXml;
         List<SatXml> SatXmlObj;
-        PictureBox pictureBoxDescargaXML;
+        PictureBox pictureBoxExportarXML;
         DataGridView dataGridViewXmlsSat;
 
         Panel panel2;
@@ -94,7 +94,7 @@ namespace DescargaSAT.BI
             this.labelT = new System.Windows.Forms.Label();
             this.labelR = new System.Windows.Forms.Label();
             this.progressBarSat = new System.Windows.Forms.ProgressBar();
-            this.pictureBoxDescargaXML = new System.Windows.Forms.PictureBox();
+            this.pictureBoxExportarXML = new System.Windows.Forms.PictureBox();
 
             //------- DataGridView detalles XML --------------
             this.dataGridViewXmlsSat = new System.Windows.Forms.DataGridView();
@@ -130,7 +130,7 @@ namespace DescargaSAT.BI
             this.labelEmpresasRfc = new System.Windows.Forms.Label();
             this.comboEmpresasRfc = new System.Windows.Forms.ComboBox();
             this.panel3 = new System.Windows.Forms.Panel();
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBoxDescargaXML)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.pictureBoxExportarXML)).BeginInit();
             //------- DataGridView detalles XML --------------
             ((System.ComponentModel.ISupportInitialize)(this.dataGridViewXmlsSat)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.dataGridViewConceptos)).BeginInit();
@@ -151,7 +151,7 @@ namespace DescargaSAT.BI
             //
             // groupBoxSAT
             
-            this.groupBoxSAT.Controls.Add(this.pictureBoxDescargaXML);
+            this.groupBoxSAT.Controls.Add(this.pictureBoxExportarXML);
             this.groupBoxSAT.Controls.Add(this.progressBarSat);
             //------- DataGridView detalles XML --------------
             this.groupBoxSAT.Controls.Add(dataGridViewXmlsSat);
@@ -256,19 +256,19 @@ namespace DescargaSAT.BI
             this.dataGridViewImpuestosT.TabIndex = 1;
 
             //
-            //pictureBoxDescargaXML
+            //pictureBoxExportarXML
             // 
-            this.pictureBoxDescargaXML.BackgroundImage = global::DescargaSAT.Properties.Resources.application_vnd_ms_excel_48;
-            this.pictureBoxDescargaXML.Cursor = System.Windows.Forms.Cursors.Hand;
-            this.pictureBoxDescargaXML.Location = new System.Drawing.Point(919, 19);
-            this.pictureBoxDescargaXML.Name = "pictureBoxDescargaXML";
-            this.pictureBoxDescargaXML.SizeMode = System.Windows.Forms.PictureBoxSizeMode.Normal;
-            this.pictureBoxDescargaXML.Height = 48;
-            this.pictureBoxDescargaXML.Width = 48;
-            this.pictureBoxDescargaXML.TabIndex = 3;
-            this.pictureBoxDescargaXML.TabStop = false;
-            this.pictureBoxDescargaXML.Enabled = false;
-            this.pictureBoxDescargaXML.Click += new System.EventHandler(this.pictureBoxExportarXML_Click);
+            this.pictureBoxExportarXML.BackgroundImage = global::DescargaSAT.Properties.Resources.application_vnd_ms_excel_48;
+            this.pictureBoxExportarXML.Cursor = System.Windows.Forms.Cursors.Hand;
+            this.pictureBoxExportarXML.Location = new System.Drawing.Point(919, 19);
+            this.pictureBoxExportarXML.Name = "pictureBoxExportarXML";
+            this.pictureBoxExportarXML.SizeMode = System.Windows.Forms.PictureBoxSizeMode.Normal;
+            this.pictureBoxExportarXML.Height = 48;
+            this.pictureBoxExportarXML.Width = 48;
+            this.pictureBoxExportarXML.TabIndex = 3;
+            this.pictureBoxExportarXML.TabStop = false;
+            this.pictureBoxExportarXML.Enabled = false;
+            this.pictureBoxExportarXML.Click += new System.EventHandler(this.pictureBoxExportarXML_Click);
 
             // 
             // progressBarXmlSat
@@ -292,11 +292,9 @@ namespace DescargaSAT.BI
             this.dataGridViewXmlsSat.AllowUserToOrderColumns = true;
             // White alternating rows, together with the red rows painted in RowsColorXmlInvalid,
             // give the only row colouring on this grid.
-            DataGridViewCellStyle alternatingRowsStyleMyDropSatXmlManager = new
-            
-            DataGridViewCellStyle();
-            alternatingRowsStyleMyDropSatXmlManager.BackColor = Color.White;
-            this.dataGridViewXmlsSat.AlternatingRowsDefaultCellStyle = alternatingRowsStyleMyDropSatXmlManager;
+            DataGridViewCellStyle alternatingRowsStyle = new DataGridViewCellStyle();
+            alternatingRowsStyle.BackColor = Color.White;
+            this.dataGridViewXmlsSat.AlternatingRowsDefaultCellStyle = alternatingRowsStyle;
             this.dataGridViewXmlsSat.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             // Top at y=133 is the base for the 453/253 height switch used to reveal or cover the
             // detail tabs.
@@ -311,13 +309,13 @@ namespace DescargaSAT.BI
             this.dataGridViewXmlsSat.CellContentClick +=
             new System.Windows.Forms.DataGridViewCellEventHandler(
 
-            this.DataGridView1_CellContentClick);
+            this.dataGridViewXmlsSat_CellContentClick);
             this.dataGridViewXmlsSat.SelectionChanged +=
-            new System.EventHandler(this.DataGridView1_SelectionChanged);
+            new System.EventHandler(this.dataGridViewXmlsSat_SelectionChanged);
             this.dataGridViewXmlsSat.CellClick+=
             new System.Windows.Forms.DataGridViewCellEventHandler(
 
-            this.DataGridView1_CellContentClick);
+            this.dataGridViewXmlsSat_CellContentClick);
 
 
             // 
@@ -717,7 +715,7 @@ namespace DescargaSAT.BI
             // panel3 goes on the host form rather than the group box.
             this.formMaster.Controls.Add(this.panel3);
 
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBoxDescargaXML)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.pictureBoxExportarXML)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.dataGridViewXmlsSat)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.dataGridViewConceptos)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.dataGridViewImpuestosR)).EndInit();
@@ -744,7 +742,7 @@ namespace DescargaSAT.BI
         /// Remembers the cell under a right-click so the context-menu handler knows which row to
         /// save. A right-click outside a cell keeps the cell stored earlier.
         /// </summary>
-        private void dataGridView1_MouseDown(object sender, MouseEventArgs e)
+        private void dataGridViewXmlsSat_MouseDown(object sender, MouseEventArgs e)
         {
             // Si el boton derecho es presionado entonces ...
             if (e.Button == MouseButtons.Right)
@@ -867,25 +865,25 @@ namespace DescargaSAT.BI
             DateTime fechaAuxInic = dateTimePickerFechaInicial.Value;
             // The dictionary keys are what AdministracionXml reads, so their spelling must match
             // it.
-            Dictionary<string, string> SatRecibidaParametros = new Dictionary<string, string>();
+            Dictionary<string, string> parametrosBusqueda = new Dictionary<string, string>();
             // The result list is kept until a search replaces it, so a path that does not reach
             // updateDataGridDataSource leaves the grid and the export prompt on the same old list.
             SatXmlObj                                        = SatXmlObj ?? new List<SatXml>();
 
             // Placeholder index 0 in each combo is sent as an empty string, which stands for no
             // filter.
-            SatRecibidaParametros.Add("empresa", comboEmpresasRfc.SelectedIndex == 0 ? "" : comboEmpresasRfc.Text);
-            SatRecibidaParametros.Add("facturasEmidasRecibidas", comboBoxEmitidasRecibidas.SelectedIndex == 0 ? "" : comboBoxEmitidasRecibidas.Text);
+            parametrosBusqueda.Add("empresa", comboEmpresasRfc.SelectedIndex == 0 ? "" : comboEmpresasRfc.Text);
+            parametrosBusqueda.Add("facturasEmidasRecibidas", comboBoxEmitidasRecibidas.SelectedIndex == 0 ? "" : comboBoxEmitidasRecibidas.Text);
             // Dates are passed as the pickers' display text, so their format follows the short
             // date pattern of the current culture.
-            SatRecibidaParametros.Add("fechaInicial", dateTimePickerFechaInicial.Text);
-            SatRecibidaParametros.Add("fechaFinal", dateTimePickerFechaFinal.Text);
-            SatRecibidaParametros.Add("rfcEmisorReceptor", textBoxRfcEmisorReceptor.Text);
-            SatRecibidaParametros.Add("FolioFiscal", textBoxUUID.Text);
-            SatRecibidaParametros.Add("Estadocomprobante", comboBoxEdoComprobante.SelectedIndex == 0 ? "" : comboBoxEdoComprobante.Text);
-            SatRecibidaParametros.Add("EfectoComprobante", comboBoxEfectoComprobante.SelectedIndex == 0 ? "" : comboBoxEfectoComprobante.Text);
+            parametrosBusqueda.Add("fechaInicial", dateTimePickerFechaInicial.Text);
+            parametrosBusqueda.Add("fechaFinal", dateTimePickerFechaFinal.Text);
+            parametrosBusqueda.Add("rfcEmisorReceptor", textBoxRfcEmisorReceptor.Text);
+            parametrosBusqueda.Add("FolioFiscal", textBoxUUID.Text);
+            parametrosBusqueda.Add("Estadocomprobante", comboBoxEdoComprobante.SelectedIndex == 0 ? "" : comboBoxEdoComprobante.Text);
+            parametrosBusqueda.Add("EfectoComprobante", comboBoxEfectoComprobante.SelectedIndex == 0 ? "" : comboBoxEfectoComprobante.Text);
 
-            administracionXml = new AdministracionXml(SatRecibidaParametros, progressBarSat);
+            administracionXml = new AdministracionXml(parametrosBusqueda, progressBarSat);
 
             // A folio search ignores company, direction and dates, and takes its totals from
             // CountAndSumXML on the returned list.
@@ -918,7 +916,7 @@ namespace DescargaSAT.BI
                     {
                         // The company is resolved to its RFC by name. An empty result leaves the
                         // grid and totals unchanged, with no message.
-                        string rfc = administracionXml.FindRfcByEmpresa(SatRecibidaParametros["empresa"]);
+                        string rfc = administracionXml.FindRfcByEmpresa(parametrosBusqueda["empresa"]);
                         if (!string.IsNullOrEmpty(rfc))
                         {
                         // The totals read just below are taken from administracionXml after this
@@ -1000,9 +998,9 @@ namespace DescargaSAT.BI
             }
             // A new menu is built on every refresh. Only columns 0 to 12 get it, so a right-click
             // on any other visible column shows no menu.
-            ToolStripMenuItem toolStripMenuItemExcel = new ToolStripMenuItem("Descargar XML", null, new EventHandler(ShortMenuXmlClick));
+            ToolStripMenuItem toolStripMenuItemDescargarXml = new ToolStripMenuItem("Descargar XML", null, new EventHandler(ShortMenuXmlClick));
             ContextMenuStrip contextMenuStrip = new ContextMenuStrip();
-            contextMenuStrip.Items.Add(toolStripMenuItemExcel);
+            contextMenuStrip.Items.Add(toolStripMenuItemDescargarXml);
 
             dataGridViewXmlsSat.Columns[0].ContextMenuStrip = contextMenuStrip;
             dataGridViewXmlsSat.Columns[1].ContextMenuStrip = contextMenuStrip;
@@ -1020,16 +1018,16 @@ namespace DescargaSAT.BI
 
             // Lets a right-click record its cell before the context menu opens; the handler is
             // removed first so that it is subscribed once, whatever the number of refreshes.
-            dataGridViewXmlsSat.MouseDown -= new MouseEventHandler(dataGridView1_MouseDown);
-            dataGridViewXmlsSat.MouseDown += new MouseEventHandler(dataGridView1_MouseDown);
+            dataGridViewXmlsSat.MouseDown -= new MouseEventHandler(dataGridViewXmlsSat_MouseDown);
+            dataGridViewXmlsSat.MouseDown += new MouseEventHandler(dataGridViewXmlsSat_MouseDown);
             // Export is enabled only when the last search returned at least one record.
             if (SatXmlObj.Count() > 0)
             {
-                pictureBoxDescargaXML.Enabled = true;
+                pictureBoxExportarXML.Enabled = true;
             }
             else
             {
-                pictureBoxDescargaXML.Enabled = false;
+                pictureBoxExportarXML.Enabled = false;
             }
             RowsColorXmlInvalid();
         }
@@ -1045,8 +1043,8 @@ namespace DescargaSAT.BI
             {
                 // A null value in column 16 makes ToString throw here. The code assumes every
                 // record carries either XML or the marker.
-                string valor_culumna4 = dataGridViewXmlsSat.Rows[i].Cells[16].Value.ToString();
-                if (valor_culumna4 == "ErrorXml")
+                string valorXml = dataGridViewXmlsSat.Rows[i].Cells[16].Value.ToString();
+                if (valorXml == "ErrorXml")
                 {
                     dataGridViewXmlsSat.Rows[i].DefaultCellStyle.BackColor = Color.Red;
                 }
@@ -1087,13 +1085,13 @@ namespace DescargaSAT.BI
         /// Forces the clicked row to be selected so SelectionChanged loads its detail. A header
         /// click has RowIndex -1 and is ignored.
         /// </summary>
-        private void DataGridView1_CellContentClick(object sender, DataGridViewCellEventArgs e)
+        private void dataGridViewXmlsSat_CellContentClick(object sender, DataGridViewCellEventArgs e)
         {
             int rowIndex = e.RowIndex;
             if (rowIndex > -1)
             {
-                Color selectionBackColorMyDrop = dataGridViewXmlsSat.Rows[rowIndex].DefaultCellStyle.SelectionBackColor;
-                dataGridViewXmlsSat.Rows[rowIndex].DefaultCellStyle.SelectionBackColor = selectionBackColorMyDrop;
+                Color selectionBackColor = dataGridViewXmlsSat.Rows[rowIndex].DefaultCellStyle.SelectionBackColor;
+                dataGridViewXmlsSat.Rows[rowIndex].DefaultCellStyle.SelectionBackColor = selectionBackColor;
                 DataGridViewRow row = dataGridViewXmlsSat.Rows[rowIndex];
                 row.Selected = true;
             }
@@ -1103,7 +1101,7 @@ namespace DescargaSAT.BI
         /// Loads the first selected row's invoice by folio, shrinks the grid to uncover the detail
         /// tabs, and fills the tree and concept grid.
         /// </summary>
-        private void DataGridView1_SelectionChanged(object sender, EventArgs e)
+        private void dataGridViewXmlsSat_SelectionChanged(object sender, EventArgs e)
         {
             DataGridView dgv = sender as DataGridView;
             if ((dgv != null) && (dgv.SelectedRows.Count > 0))
@@ -1117,7 +1115,7 @@ namespace DescargaSAT.BI
                     List<SatXml> satxml = administracionXml.GetRecordByFolioFiscal(folio);
                     dataGridViewXmlsSat.Height   = 253;
                     
-                    GenerateTreeViewXMLByPath(satxml[0].Xml);
+                    GenerateTreeViewXML(satxml[0].Xml);
                 }
             }
         }
@@ -1126,7 +1124,7 @@ namespace DescargaSAT.BI
         /// Genera el Tree View y los conceptos a partir del contenido del XML
         /// </summary>
         /// <param name="XmlString"></param>
-        private void GenerateTreeViewXMLByPath(string XmlString)
+        private void GenerateTreeViewXML(string XmlString)
         {
             try
             {
@@ -1203,27 +1201,27 @@ namespace DescargaSAT.BI
 
         private List<ConceptoSatXml> ConceptosXMLByxDoc(XmlDocument xDoc)
         {
-            XmlNodeList comentarios;
+            XmlNodeList nodosConcepto;
             List<ConceptoSatXml> conceptos = new List<ConceptoSatXml>();
             // Matches the qualified name with its "cfdi" prefix, not a namespace. A document using
             // another prefix for the same namespace yields no concepts.
-            comentarios = xDoc.GetElementsByTagName("cfdi:Concepto");
+            nodosConcepto = xDoc.GetElementsByTagName("cfdi:Concepto");
 
             
             ConceptoSatXml oConcepto;
-            foreach (XmlNode comentario in comentarios)
+            foreach (XmlNode nodoConcepto in nodosConcepto)
             {
                 oConcepto = new ConceptoSatXml();
                 // Attribute names are matched case-sensitively in lowercase camel form. A missing
                 // attribute becomes an empty string rather than an error.
-                oConcepto.clave = comentario.Attributes["noIdentificacion"] != null ? comentario.Attributes["noIdentificacion"].Value : "";
-                oConcepto.descripcion = comentario.Attributes["descripcion"] != null ? comentario.Attributes["descripcion"].Value : "";
-                oConcepto.unidad = comentario.Attributes["unidad"] != null ? comentario.Attributes["unidad"].Value : ""; ;
-                oConcepto.cantidad = comentario.Attributes["cantidad"] != null ? comentario.Attributes["cantidad"].Value : ""; ;
+                oConcepto.clave = nodoConcepto.Attributes["noIdentificacion"] != null ? nodoConcepto.Attributes["noIdentificacion"].Value : "";
+                oConcepto.descripcion = nodoConcepto.Attributes["descripcion"] != null ? nodoConcepto.Attributes["descripcion"].Value : "";
+                oConcepto.unidad = nodoConcepto.Attributes["unidad"] != null ? nodoConcepto.Attributes["unidad"].Value : "";
+                oConcepto.cantidad = nodoConcepto.Attributes["cantidad"] != null ? nodoConcepto.Attributes["cantidad"].Value : "";
                 // Amounts stay as text with a "$ " prefix, for example "$ 150.00", so this column
                 // sorts and exports as strings, not numbers.
-                oConcepto.valorUnitario = comentario.Attributes["valorUnitario"] != null ? "$ " + comentario.Attributes["valorUnitario"].Value : "";
-                oConcepto.importe = comentario.Attributes["importe"] != null ? "$ " + comentario.Attributes["importe"].Value : "";
+                oConcepto.valorUnitario = nodoConcepto.Attributes["valorUnitario"] != null ? "$ " + nodoConcepto.Attributes["valorUnitario"].Value : "";
+                oConcepto.importe = nodoConcepto.Attributes["importe"] != null ? "$ " + nodoConcepto.Attributes["importe"].Value : "";
                 conceptos.Add(oConcepto);
             }
             return conceptos;
