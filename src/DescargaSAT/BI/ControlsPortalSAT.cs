@@ -54,7 +54,7 @@ namespace DescargaSAT.BI
             webBrowserSat = new System.Windows.Forms.WebBrowser();
 
             // 
-            // buttonDescargaXml
+            // pictureBoxDescargaXml
             // 
             pictureBoxDescargaXml.BackColor = Color.Transparent;
             pictureBoxDescargaXml.BackgroundImage = Resources.descargaXML;
@@ -80,7 +80,7 @@ namespace DescargaSAT.BI
             progressBarXmlSAT.Visible = false;
 
             //
-            // buttonUnder
+            // pictureBoxDescargamMas500Xml
             //
             pictureBoxDescargamMas500Xml.BackColor = Color.Transparent;
             pictureBoxDescargamMas500Xml.Cursor = Cursors.Hand;
@@ -98,11 +98,11 @@ namespace DescargaSAT.BI
             webBrowserSat.Location = new System.Drawing.Point(3, 16);
             webBrowserSat.MinimumSize = new System.Drawing.Size(20, 20);
             webBrowserSat.Name = "webBrowserSat";
-            webBrowserSat.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(webBrowser1_DocumentCompleted);
+            webBrowserSat.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(webBrowserSat_DocumentCompleted);
             // 
             // webBrowserSat.StatusTextChanged
             //
-            webBrowserSat.StatusTextChanged += new EventHandler(wb_StatusTextChanged);
+            webBrowserSat.StatusTextChanged += new EventHandler(webBrowserSat_StatusTextChanged);
             webBrowserSat.Size = new System.Drawing.Size(974, 529);
             webBrowserSat.TabIndex = 0;
             // Navigating here raises DocumentCompleted, which injects the script that the download
@@ -127,7 +127,7 @@ namespace DescargaSAT.BI
         ///     WebBrowser proporciona. Lee el nuevo texto de estado y lo compara con "Finalizado"
         ///     cuando la descarga de mas de 500 XML esta activa.
         /// </summary>
-        private void wb_StatusTextChanged(object sender, EventArgs e)
+        private void webBrowserSat_StatusTextChanged(object sender, EventArgs e)
         {
             // This handler is wired only to webBrowserSat, so the sender is always a WebBrowser.
             WebBrowser docBrowser = (WebBrowser)sender;
@@ -155,7 +155,7 @@ namespace DescargaSAT.BI
             }
         }
         //Evento al que se le asigna el cargado de los archivos js y css
-        private void webBrowser1_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
+        private void webBrowserSat_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
             
             // DocumentCompleted fires for every page and frame that loads, so each time the script
@@ -168,9 +168,7 @@ namespace DescargaSAT.BI
         //Evento que ejecuta la función del script cargado en el portal
         private void buttonDescargaXml_Click(object sender, EventArgs e)
         {
-            // The one-element array is overwritten right away by the result of GetRfcEmpresas.
-            object[] objectParams = new object[1]; 
-            objectParams = GetRfcEmpresas();
+            object[] objectParams = GetRfcEmpresas();
             // This calls a function from the injected script and passes it every company RFC. It
             // needs the script to be loaded already, otherwise InvokeScript finds no function;
             // before any page has loaded there is no document and nothing is called.
@@ -188,12 +186,9 @@ namespace DescargaSAT.BI
         /// </summary>
         private object[] GetRfcEmpresas()
         {
-            // count is incremented but never read.
-            int count = 0;
             string stringRfcs = "";
             foreach (Dictionary<string, string> rfcEmpresa in GlobalVar.GlobalEmpresas)
             {
-                count++;
                 if (!string.IsNullOrEmpty(rfcEmpresa["RFC"].ToString()))
                 {
                     stringRfcs += rfcEmpresa["RFC"].ToString();
@@ -263,7 +258,7 @@ namespace DescargaSAT.BI
             webBrowserSat.Location = new System.Drawing.Point(3, 16);
             webBrowserSat.MinimumSize = new System.Drawing.Size(20, 20);
             webBrowserSat.Name = "webBrowserSat";
-            webBrowserSat.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(webBrowser1_DocumentCompleted);
+            webBrowserSat.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(webBrowserSat_DocumentCompleted);
             webBrowserSat.Size = new System.Drawing.Size(974, 529);
             webBrowserSat.TabIndex = 0;
             webBrowserSat.Navigate("https://portalcfdi.facturaelectronica.sat.gob.mx");
