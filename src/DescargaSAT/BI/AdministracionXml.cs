@@ -35,7 +35,7 @@ namespace DescargaSAT.BI
 
         public List<SatXml> GetRecordsXmlByParams(string RfcEmpresa)
         {
-            List<SatXml> lSatXml = new List<SatXml>();
+            List<SatXml> lSatXml;
 
             // A fiscal folio takes priority: every other filter is ignored, and the counters and
             // totals keep the values from the previous search.
@@ -183,8 +183,6 @@ namespace DescargaSAT.BI
                             satXml.Xml = reader["Xml"].ToString();
                             satXml.Empresa = reader["Empresa"].ToString();
                             lSatXml.Add(satXml);
-
-                            satXml = null;
                         }
 
                         return lSatXml;
@@ -244,13 +242,11 @@ namespace DescargaSAT.BI
         /// </summary>
         public List<SatXml> GetRecordByFolioFiscal(string folioFiscal)
         {
-            List<SatXml> lSatXml = new List<SatXml>();
             SatXml satXml = new SatXml
             {
                 FolioFiscal = folioFiscal
             };
-            lSatXml = satXml.GetRecordSatXmlByFolioFical();
-            return lSatXml;
+            return satXml.GetRecordSatXmlByFolioFical();
         }
 
         /// <summary>

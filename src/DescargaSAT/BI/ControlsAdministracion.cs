@@ -381,7 +381,6 @@ namespace DescargaSAT.BI
             this.comboEmpresasRfc.TabIndex = 2;
 
             //Combo para seleccionar Empresas RFC
-            object[] arrayControls = new object[GlobalVar.GlobalEmpresas.Count()];
             comboEmpresasRfc.Items.Add("Selecciona");
             foreach (Dictionary<string, string> dicEmpresa in GlobalVar.GlobalEmpresas)
             {
@@ -765,7 +764,6 @@ namespace DescargaSAT.BI
         {
             if (clickedCell != null)
             {
-                string rowIndex        = clickedCell.RowIndex.ToString();
                 // Column 16 holds the XML text. This index depends on the property order of
                 // SatXml, as do the hidden-column indexes in updateDataGridDataSource.
                 string xmlContent      = dataGridViewXmlsSat.Rows[clickedCell.RowIndex].Cells[16].Value.ToString();
@@ -862,7 +860,6 @@ namespace DescargaSAT.BI
         /// </summary>
         private void BuscarXmlAdmin()
         {
-            DateTime fechaAuxInic = dateTimePickerFechaInicial.Value;
             // The dictionary keys are what AdministracionXml reads, so their spelling must match
             // it.
             Dictionary<string, string> parametrosBusqueda = new Dictionary<string, string>();

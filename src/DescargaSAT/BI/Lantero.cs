@@ -13,10 +13,8 @@ namespace DescargaSAT.BI
         /// </summary>
         public static void setAllParams(string inputChain)
         {
-            string sct = inputChain;
-
             // A "\r\n" line ending would leave a trailing "\r" on each value.
-            string[] paramsConection = sct.Split(new[] { "\n" }, StringSplitOptions.None);
+            string[] paramsConection = inputChain.Split(new[] { "\n" }, StringSplitOptions.None);
             LanteroParams.SQL_Server = paramsConection[0].Split(new[] { "=" }, StringSplitOptions.None)[1];
             LanteroParams.SQL_DataBase = paramsConection[1].Split(new[] { "=" }, StringSplitOptions.None)[1];
             LanteroParams.SQL_Login = paramsConection[2].Split(new[] { "=" }, StringSplitOptions.None)[1];
@@ -36,9 +34,7 @@ namespace DescargaSAT.BI
         {
             // Null unless LanteroEncrypt.chainEncryp was set first, and then Split throws
             // NullReferenceException.
-            string v = LanteroEncrypt.chainDecryp;
-
-            setAllParams(v);
+            setAllParams(LanteroEncrypt.chainDecryp);
 
             // The values are concatenated without any quoting, so a ';' inside a password breaks
             // the connection string. Example: server srv1 and database db1 give "Data

@@ -115,9 +115,6 @@ namespace DescargaSAT.BI
                     // Se contruye la ruta raiz donde se guardaran los xml descargados a partir del archivo de configuración
                     ObjSat.RutaRaiz = ConfigurationManager.AppSettings["DownloadPathSat"] + ObjSat.RfcAutenticado + @"\";
 
-
-                    string RutaRecords = ObjSat.RutaRaiz + ObjSat.EmitidasRecibidas + @"\" + ObjSat.FolioFiscal + ".xml";
-                    
                     // Deletes the stored record when the folio is found with its invoice status,
                     // so the existence check below will download it again.
                     FindByFolioFiscalAndEstadodelComprobante(ObjSat);
@@ -145,7 +142,6 @@ namespace DescargaSAT.BI
 
                         graphics1.DrawString(textToPrint, font, brush, progressBarSAT.ClientRectangle, format);
 
-                        graphics1.Dispose();
                         // Clean up temp variables
                         brush.Dispose();
                         format.Dispose();
@@ -277,9 +273,7 @@ namespace DescargaSAT.BI
                 var col = db.GetCollection<SatXml>("satxmls");
 
                 // Insert new document (Id will be auto-incremented)
-                SatXml satRecords = ObjSat;
-
-                col.Insert(satRecords);
+                col.Insert(ObjSat);
             }
         }
         

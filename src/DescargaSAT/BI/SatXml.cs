@@ -175,7 +175,7 @@ namespace DescargaSAT.BI
                     try
                     {
                         cn.Open();
-                        Int32 rowsAffected = cmd.ExecuteNonQuery();
+                        cmd.ExecuteNonQuery();
                     }
                     catch (SqlException sqlEx)
                     {
@@ -365,7 +365,6 @@ namespace DescargaSAT.BI
                             satXml.Xml = myReader["Xml"].ToString();
                             satXml.Empresa = myReader["Empresa"].ToString();
                             ListSatXml.Add(satXml);
-                            satXml = null;
                         }
                         // Returning inside the using block disposes the reader, and the finally
                         // closes the connection.
