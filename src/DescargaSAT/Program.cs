@@ -83,7 +83,7 @@ namespace DescargaSAT
                     return;
                 }
 
-                key.SetValue(appName, unchecked((int)nVal), RegistryValueKind.DWord);
+                key.SetValue(appName, nVal, RegistryValueKind.DWord);
             }
             catch (Exception ex)
             {

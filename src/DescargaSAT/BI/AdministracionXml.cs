@@ -114,16 +114,16 @@ namespace DescargaSAT.BI
             .Replace(" ", "")));
             // Comparisons are exact and case-sensitive. Rows with any other effect or status are
             // counted only in the grand total, so the four subtotals need not add up to it.
-            this.countXmlEgresos = (Int32)SatXmlObj.Where(x => x.EfectodelComprobante == "Egreso").Count();
+            this.countXmlEgresos = SatXmlObj.Where(x => x.EfectodelComprobante == "Egreso").Count();
             this.sumTotalEgresosXML = SatXmlObj.Where(x => x.EfectodelComprobante == "Egreso").Sum(x => Double.Parse(x.Total.Replace("$", "").Replace(",", "")
             .Replace(" ", "")));
-            this.countXmlIngresos = (Int32)SatXmlObj.Where(x => x.EfectodelComprobante == "Ingreso").Count();
+            this.countXmlIngresos = SatXmlObj.Where(x => x.EfectodelComprobante == "Ingreso").Count();
             this.sumTotalIngresosXML = SatXmlObj.Where(x => x.EfectodelComprobante == "Ingreso").Sum(x => Double.Parse(x.Total.Replace("$", "").Replace(",", "")
             .Replace(" ", "")));
-            this.countXmlVigentes = (Int32)SatXmlObj.Where(x => x.EstadodelComprobante == "Vigente").Count();
+            this.countXmlVigentes = SatXmlObj.Where(x => x.EstadodelComprobante == "Vigente").Count();
             this.sumTotalVigentesXML = SatXmlObj.Where(x => x.EstadodelComprobante == "Vigente").Sum(x => Double.Parse(x.Total.Replace("$", "").Replace(",", "")
             .Replace(" ", "")));
-            this.countXmlCanceladas = (Int32)SatXmlObj.Where(x => x.EstadodelComprobante == "Cancelado").Count();
+            this.countXmlCanceladas = SatXmlObj.Where(x => x.EstadodelComprobante == "Cancelado").Count();
             this.sumTotalCanceladasXML = SatXmlObj.Where(x => x.EstadodelComprobante == "Cancelado").Sum(x => Double.Parse(x.Total.Replace("$", "").Replace(",", "")
             .Replace(" ", "")));
         }
@@ -223,13 +223,13 @@ namespace DescargaSAT.BI
                 {
                     // A company whose RFC is blank shows a message and yields an empty string
                     // instead of throwing.
-                    if (string.IsNullOrEmpty(dictionary["RFC"].ToString()))
+                    if (string.IsNullOrEmpty(dictionary["RFC"]))
                     {
                         MessageBox.Show("El RFC de la empresa se encuentra vacío.");
                         currrentRfc = "";
                     }
                     else
-                        currrentRfc = dictionary["RFC"].ToString();
+                        currrentRfc = dictionary["RFC"];
                 }
             }
 
@@ -318,9 +318,9 @@ namespace DescargaSAT.BI
                 string currentEmpresa = "";
                 foreach (Dictionary<string, string> dictionary in GlobalVar.GlobalEmpresas)
                 {
-                    if (dictionary["Nombre"].ToString() == dictionaryParams["empresa"].ToString())
+                    if (dictionary["Nombre"] == dictionaryParams["empresa"])
                     {
-                        currentEmpresa = dictionary["Empresa"].ToString();
+                        currentEmpresa = dictionary["Empresa"];
                     }
                 }
 

@@ -386,9 +386,9 @@ namespace DescargaSAT.BI
             {
                 // Companies with an empty name are skipped, so combo positions need not match
                 // positions in GlobalEmpresas. Look companies up by name only.
-                if (!string.IsNullOrEmpty(dicEmpresa["Nombre"].ToString()))
+                if (!string.IsNullOrEmpty(dicEmpresa["Nombre"]))
                 {
-                    comboEmpresasRfc.Items.Add(dicEmpresa["Nombre"].ToString());
+                    comboEmpresasRfc.Items.Add(dicEmpresa["Nombre"]);
                 }
                 
             }

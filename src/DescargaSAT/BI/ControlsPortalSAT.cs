@@ -189,9 +189,9 @@ namespace DescargaSAT.BI
             string stringRfcs = "";
             foreach (Dictionary<string, string> rfcEmpresa in GlobalVar.GlobalEmpresas)
             {
-                if (!string.IsNullOrEmpty(rfcEmpresa["RFC"].ToString()))
+                if (!string.IsNullOrEmpty(rfcEmpresa["RFC"]))
                 {
-                    stringRfcs += rfcEmpresa["RFC"].ToString();
+                    stringRfcs += rfcEmpresa["RFC"];
                     stringRfcs += "|-|";
                 }
             }

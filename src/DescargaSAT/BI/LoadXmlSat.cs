@@ -363,9 +363,9 @@ namespace DescargaSAT.BI
                 foreach (Dictionary<string, string> empresa in GlobalVar.GlobalEmpresas)
                 {
 
-                    if (empresa["RFC"].ToString() == ObjSat.RfcAutenticado.ToString())
+                    if (empresa["RFC"] == ObjSat.RfcAutenticado.ToString())
                     {
-                        empresaRFC = empresa["Empresa"].ToString();
+                        empresaRFC = empresa["Empresa"];
                     }
                 }
 
