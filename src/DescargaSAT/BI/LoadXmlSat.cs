@@ -162,8 +162,8 @@ namespace DescargaSAT.BI
 
                         graphics2.DrawString(percentageText, SystemFonts.DefaultFont, Brushes.Black, new PointF
                         {
-                            X = progressBarSAT.Width / 2 - graphics2.MeasureString(progressBarSAT.Value.ToString() + " de " + progressBarSAT.Maximum.ToString() + " " + ((int)percentage).ToString() + "%", SystemFonts.DefaultFont).Width / 2,
-                            Y = progressBarSAT.Height / 2 - graphics2.MeasureString(progressBarSAT.Value.ToString() + " de " + progressBarSAT.Maximum.ToString() + " " + ((int)percentage).ToString() + "%", SystemFonts.DefaultFont).Height / 2
+                            X = progressBarSAT.Width / 2 - graphics2.MeasureString(percentageText, SystemFonts.DefaultFont).Width / 2,
+                            Y = progressBarSAT.Height / 2 - graphics2.MeasureString(percentageText, SystemFonts.DefaultFont).Height / 2
                         });
                     }
 
@@ -342,7 +342,7 @@ namespace DescargaSAT.BI
 
             // When the response is not XML, usually a login page after the session expired, the
             // text "ErrorXml" is stored in its place and counted as invalid.
-            if (!IsValidXhtml(xmlString))
+            if (!IsValidXml(xmlString))
             {
                 xmlString = "ErrorXml";
                 countXmlInValid++;
@@ -376,11 +376,10 @@ namespace DescargaSAT.BI
         }
 
         // Método para validarxml
-        public bool IsValidXhtml(string text)
+        public bool IsValidXml(string text)
         {
             try
             {
-                // Like Office Open XML, XHTML is z valid XML
                 System.Xml.XmlDocument xdoc = new System.Xml.XmlDocument();
                 // With a null resolver, external DTDs and entities are not fetched while parsing
                 // the downloaded text.
@@ -391,7 +390,7 @@ namespace DescargaSAT.BI
             }
             catch (Exception ex)
             {
-                // This XHTML is not a valid XHTML
+                // El texto no es un XML válido
                 return false;
             }
         }
