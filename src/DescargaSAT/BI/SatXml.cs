@@ -335,14 +335,14 @@ namespace DescargaSAT.BI
                     {                        
                         while (myReader.Read())
                         {
-                            String FechadeCancelacion = "";
+                            String fechaCan = "";
 
                             // The 1900 placeholder written by InsertSatXml leaves the cancellation
                             // date empty, whatever the culture; any other value is copied as the
                             // reader formats it.
                             if (!myReader["FechadeCancelacion"].Equals(new DateTime(1900, 1, 1)))
                             {
-                                FechadeCancelacion = myReader["FechadeCancelacion"].ToString();
+                                fechaCan = myReader["FechadeCancelacion"].ToString();
                             }
                             SatXml satXml = new SatXml();
                             satXml.FolioFiscal = myReader["FolioFiscal"].ToString();
@@ -359,7 +359,7 @@ namespace DescargaSAT.BI
                             satXml.EfectodelComprobante = myReader["EfectodelComprobante"].ToString();
                             satXml.EstadodelComprobante = myReader["EstadodelComprobante"].ToString();
                             satXml.EmitidasRecibidas = myReader["EmitidasRecibidas"].ToString();
-                            satXml.FechadeCancelacion = FechadeCancelacion; 
+                            satXml.FechadeCancelacion = fechaCan;
                             satXml.RfcAutenticado = myReader["RfcAutenticado"].ToString();
                             satXml.UrlXml = myReader["UrlXml"].ToString();
                             satXml.Xml = myReader["Xml"].ToString();
