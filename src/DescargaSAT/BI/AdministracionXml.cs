@@ -324,12 +324,10 @@ namespace DescargaSAT.BI
                     }
                 }
 
-                int i = 0;
                 // Sets up the progress bar for the item count and advances it once per invoice.
                 InitProgressBarSAT(listXml.Count);
                 foreach (SatXml satXml in listXml)
                 {
-                    i++;
                     satXml.InsertSatXml(currentEmpresa);
                     progressBarSAT.PerformStep();
 
